@@ -37,6 +37,11 @@ namespace Agilent.RedCargo.Connectivity.Agent.Protocols
         private bool hasSendStartMessage ;
 
         /// <summary>
+        /// FileTransferInfo.Mode as the hub sets it: 0 for text (a stored file), 1 for binary data.
+        /// </summary>
+        private static class TransferMode { public const int Text = 0, Binary = 1; }
+
+        /// <summary>
         /// Turns bytes into comma-separated decimal values so binary content can travel as text,
         /// e.g. {1, 2, 255} becomes "1,2,255".
         /// </summary>

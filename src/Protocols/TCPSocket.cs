@@ -105,8 +105,8 @@ namespace Agilent.RedCargo.Connectivity.Agent.Protocols
 
         public void Disconnect()
         {
+            // Close disposes the socket too and leaves Client null.
             _tcpClient.Close();
-            _tcpClient.Client.Dispose();
             _tcpClient = null;
         }
 
@@ -143,6 +143,7 @@ namespace Agilent.RedCargo.Connectivity.Agent.Protocols
 
                 };
 
+                stopExecuteNextRead = false;
                 InternalWrite(tcpInternalProcess.ExecuteCommand, socketId, tcpInternalProcess);
                 return;
             }
@@ -367,9 +368,8 @@ namespace Agilent.RedCargo.Connectivity.Agent.Protocols
         }
 
         /// <summary>
-        /// Returns true when the loop should end. A non-empty stopCondition decides alone.
-        /// altStopCondition is consulted only when stopCondition is empty. Empty input with the
-        /// condition being checked also empty returns true.
+        /// Returns true when the loop should end: the input meets stopCondition, or else
+        /// altStopCondition. Empty input with the condition being checked also empty returns true.
         /// </summary>
         private bool StopInternalProcess(string input, string stopCondition, string altStopCondition)
         {
@@ -398,7 +398,8 @@ namespace Agilent.RedCargo.Connectivity.Agent.Protocols
                     { return true; }
                 }
 
-                return input.Contains(stopCondition);
+                if (input.Contains(stopCondition))
+                { return true; }
             }
 
             if (altStopCondition.Length == 0 && input.Length == 0)

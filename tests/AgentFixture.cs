@@ -41,6 +41,7 @@ namespace Tests
                 RedirectStandardError = true,
             };
             start.EnvironmentVariables["HOME"] = Home;
+            start.EnvironmentVariables["TMPDIR"] = Home;
             start.EnvironmentVariables["PATH"] = Path.Combine(Repo, "stubs") + ":" + Environment.GetEnvironmentVariable("PATH");
             start.EnvironmentVariables["LD_PRELOAD"] = Path.Combine(AgentFolder, "libmodemshim.so");
             process = Process.Start(start);

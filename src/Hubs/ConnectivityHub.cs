@@ -762,7 +762,31 @@ namespace Agilent.RedCargo.Connectivity.Agent.Hubs
                 var response = new ResponseData() { action = "error", connectionId = socketId, type = "socket", data = LogHelper.ErrorConnectionIdNotFound(socketId, "UploadInstrumentLog") };
                 log.Error(LogHelper.ErrorConnectionIdNotFound(socketId, "UploadInstrumentLog"));
                 Clients.Caller.error(response);
+                return;
             }
+
+            var file = device.FileInfos.FirstOrDefault(fileData => fileData.Id == fileId);
+            var result = new ResponseData() { action = "upload instrument log", connectionId = socketId, type = "socket" };
+            Task.Run(async () =>
+            {
+                try
+                {
+                    if (file == null)
+                    {
+                        throw new FileNotFoundException(string.Format(Resources.ErrorFileWithFileIdNotFound, socketId, fileId));
+                    }
+                    var reply = await RedCargoAPI.UploadInstrumentLog(apiUrl, File.ReadAllBytes(file.FilePath), filename, serialNumber, instrumentIp, instrumentPort, instrumentConnection);
+                    result.data = ((int)reply.StatusCode).ToString();
+                    reply.EnsureSuccessStatusCode();
+                    clientManager.SendToClient("RedCargoAPI", result, ClientMethod.Done);
+                }
+                catch (Exception e)
+                {
+                    log.Error("UploadInstrumentLog", e);
+                    result.data = e.Message;
+                    clientManager.SendToClient("RedCargoAPI", result, ClientMethod.Error);
+                }
+            });
         }
         
         public void CloseSocket(int socketId)

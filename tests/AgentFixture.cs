@@ -61,6 +61,8 @@ namespace Tests
             throw new TimeoutException("the agent does not answer");
         }
 
+        public int ProcessId { get { return process.Id; } }
+
         public void Stop()
         {
             process.Kill();

@@ -424,7 +424,18 @@ namespace Agilent.RedCargo.Connectivity.Agent.Hubs
 
         public bool SendSerialCommand(int connectionId, string command)
         {
-            return false;
+            try
+            {
+                Device device = deviceManager.FindDevice(connectionId);
+                ValidatePort(device);
+                device.serialPort.WriteSerial(command);
+                return true;
+            }
+            catch (Exception e)
+            {
+                log.Error(e.ToString());
+                return false;
+            }
         }
 
         private void ValidatePort(Device device)

@@ -77,7 +77,6 @@ namespace Tests
         [Fact]
         public void QueuedTransfersWaitForStartTransferOfTheirMode()
         {
-            using (var web = new WebServer())
             using (var ftp = new FtpServer())
             using (var instrument = new Instrument())
             using (var client = new Client())

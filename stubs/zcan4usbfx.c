@@ -1,6 +1,7 @@
 /* Stand-in for the CAN-4-USB/FX adapter's library ZCAN4USBFX.DLL: one adapter on a loopback bus.
    A sent frame is queued and read back as a received one, in the record layout CanUsb reads:
-   length in the low nibble of byte 1, id at bytes 3 to 6 most significant first, data from byte 7. */
+   length in the low nibble of byte 1, id at bytes 3 to 6 most significant first, data from byte 7.
+   It takes the bit rates that CANZanthic.BaudRates lists, and refuses any other. */
 #include <pthread.h>
 #include <stdint.h>
 #include <string.h>
@@ -22,7 +23,12 @@ int16_t ResetInterface(uint8_t interfaceNum, uint8_t deviceNum)
     return 1;
 }
 
-int16_t SetCANBaud(uint8_t interfaceNum, uint8_t deviceNum, uint32_t baud) { return 1; }
+int16_t SetCANBaud(uint8_t interfaceNum, uint8_t deviceNum, uint32_t baud)
+{
+    static const uint32_t rates[] = { 10, 20, 50, 100, 125, 250, 500, 800, 1000 };
+    for (int i = 0; i < 9; i++) if (rates[i] == baud) return 1;
+    return -3;
+}
 
 int16_t SetFilters(uint8_t interfaceNum, uint8_t deviceNum, uint8_t filterNum, int filterVal) { return 1; }
 

@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -84,6 +85,25 @@ namespace Tests
 
                 client.Invoke("ReadCan", can, 5, 300);
                 Assert.Contains("No CAN message received", (string)client.Next("error")["data"]);
+
+                // The adapter holds 1024 frames: the 1025th is refused until the write times out.
+                Assert.True(client.Hub.Invoke("WriteCan", can, string.Join(",", Enumerable.Repeat("1", 8 * 1025)), 300).Wait(10000));
+                Assert.Contains("System is busy", (string)client.Next("error")["data"]);
+            }
+        }
+
+        [Fact]
+        public void EveryFailedOpenRetriesTheConfiguration()
+        {
+            using (var client = new Client())
+            {
+                for (var i = 0; i < 2; i++)
+                {
+                    var started = DateTime.Now;
+                    client.Invoke("OpenCan", new { baud = "123", readID = "497", writeID = "241" }, "page-1");
+                    Assert.Contains("Improper calling parameter", (string)client.Next("closeSocket")["data"]);
+                    Assert.InRange((DateTime.Now - started).TotalSeconds, 4.5, 15);
+                }
             }
         }
 

@@ -17,7 +17,7 @@ namespace Tests
         private readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
         public readonly List<string> Commands = new List<string>();
         public readonly SemaphoreSlim Closed = new SemaphoreSlim(0);
-        private int upgradeStatus, diagnosticPolls;
+        private int upgradeStatus, diagnosticPolls, compressions;
 
         public Instrument()
         {
@@ -43,6 +43,11 @@ namespace Tests
                     var command = pending.Substring(0, end + 1).Trim('\n', '\r');
                     pending = pending.Substring(end + 1);
                     lock (Commands) Commands.Add(command);
+                    if (command == "close")
+                    {
+                        client.Close();
+                        return;
+                    }
                     foreach (var reply in Replies(command))
                     {
                         var bytes = Encoding.ASCII.GetBytes(reply);
@@ -59,6 +64,11 @@ namespace Tests
             if (command == "writeData") yield return "\nPASS|fw|UpgradeStatus:" + (++upgradeStatus) + "of3\r";
             else if (command.Contains("FirmwareUpgrade")) yield return "\nPASS|fw:FirmwareUpgrade\r";
             else if (command.Contains("diagnostic:status")) yield return "\nPASS|diagnostic:status:" + (++diagnosticPolls < 3 ? "RUNNING" : "IDLE") + "\r";
+            else if (command.Contains("compresslogfile") && ++compressions > 1)
+            {
+                // Progress longer than the agent's 1024-byte reads, in one write with the final reply.
+                yield return "\nPASS|fw|compresslogfile:" + new string('.', 1100) + "\r\nPASS|fw|compresslogfile\r";
+            }
             else if (command.Contains("compresslogfile"))
             {
                 yield return "\nPASS|fw|compresslogfile:working\r";

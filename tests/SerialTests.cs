@@ -111,6 +111,12 @@ namespace Tests
                 client.Invoke("OpenSerial", "COM9,9600,no,one", "page-3");
                 Assert.Contains("IOException", (string)client.Next("closeSocket")["data"]);
             }
+
+            // After a failed open, the next open takes the port it is given now.
+            var serial = new SerialCom { PortName = "COM9" };
+            Assert.Contains("No such file", Assert.Throws<IOException>(() => serial.OpenSerial()).Message);
+            serial.PortName = "/dev/null";
+            Assert.Contains("Inappropriate ioctl", Assert.Throws<IOException>(() => serial.OpenSerial()).Message);
         }
 
         [Fact]

@@ -42,6 +42,7 @@ namespace Tests
                 Assert.Equal(-1, (int)error["connectionId"]);
                 Assert.Equal("Could not open a socket to 127.0.0.1:1", (string)error["data"]);
             }
+
         }
 
         [Fact]
@@ -82,6 +83,9 @@ namespace Tests
                 client.Invoke("WriteStringData", socket, ":remote:app:fw:compresslogfile\r");
                 Assert.Equal(new[] { "\nPASS|fw|compresslogfile:working", "\nPASS|fw|compresslogfile" }, Read(client, 2));
                 Assert.Equal(new[] { "writeData", "writeData", "writeData" }, instrument.Commands.Skip(1).Take(3));
+
+                client.Invoke("WriteStringData", socket, ":remote:app:fw:compresslogfile\r");
+                Assert.Equal("\nPASS|fw|compresslogfile", Read(client, 2).Last());
             }
         }
 
@@ -99,6 +103,20 @@ namespace Tests
                 Assert.Equal(socket, (int)other.Next("closeSocket")["connectionId"]);
                 client.Invoke("CloseSocket", socket);
                 Assert.Equal(socket, (int)client.Next("error")["connectionId"]);
+            }
+        }
+
+        [Fact]
+        public void ALostConnectionIsReportedToTheCaller()
+        {
+            using (var instrument = new Instrument())
+            using (var client = new Client())
+            {
+                var socket = Open(client, instrument);
+                client.Invoke("WriteStringData", socket, "close\r");
+                client.Invoke("WriteStringData", socket, "x\r");
+                client.Invoke("WriteStringData", socket, "x\r");
+                Assert.Equal("Connection to instrument lost. SocketId: " + socket, (string)client.Next("error")["data"]);
             }
         }
 
@@ -123,6 +141,7 @@ namespace Tests
             Assert.False(stops("\nPASS|fw|UpgradeStatus:3of10\r", "PASS|fw|UpgradeStatus", "FAIL"));
             Assert.True(stops("\nPASS|fw|UpgradeStatus:10of10\r", "PASS|fw|UpgradeStatus", "FAIL"));
             Assert.True(stops("x\nPASS|fw|UpgradeStatus:Rebooting\r", "PASS|fw|UpgradeStatus", "FAIL"));
+            Assert.True(stops("\nPASS|fw|UpgradeStatus:Rebooting\r", "PASS|fw|UpgradeStatus", "FAIL"));
             Assert.True(stops("\nFAIL|fw|UpgradeStatus\r", "PASS|fw|UpgradeStatus", "FAIL"));
             Assert.False(stops("\nPASS|diagnostic:status:RUNNING\r", "IDLE", "completed"));
             Assert.True(stops("\nPASS|diagnostic:status:IDLE\r", "IDLE", "completed"));

@@ -89,10 +89,12 @@ namespace Agilent.RedCargo.Connectivity.Agent.Protocols
                     if (desc.Equals("Zanthic's CAN-4-USB/FX", System.StringComparison.CurrentCultureIgnoreCase) ||
                         desc.Equals("Zanthic CAN-4-USB/FX Interface", System.StringComparison.CurrentCultureIgnoreCase))
                     {
+                        collection.Dispose();
                         return true;
                     }
                 }
 
+                collection.Dispose();
                 return false;
             }
         }

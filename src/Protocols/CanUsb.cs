@@ -66,9 +66,10 @@ namespace Agilent.RedCargo.Connectivity.Agent.Protocols
         private static int s_maxRetryConfigure = 10;
         private static int s_retryConfigureInterval = 500; //in miliseconds
         /// <summary>
-        /// This is a static counter of remaining configuration retries, shared by every instance.
+        /// Remaining configuration retries of this instance, shared by the reopens that a failed
+        /// configuration makes.
         /// </summary>
-        private static int retry = s_maxRetryConfigure;
+        private int retry = s_maxRetryConfigure;
         public CANSettings CANSettings
         {
             get
@@ -221,9 +222,9 @@ namespace Agilent.RedCargo.Connectivity.Agent.Protocols
                     CloseCan();
 
                     // Each retry waits s_retryConfigureInterval ms and then reopens the adapter,
-                    // which configures it again. The counter is static, so all instances share it.
-                    // It is restored to s_maxRetryConfigure only on success, which means a run
-                    // that exhausts it leaves it at 0 for later calls.
+                    // which configures it again. The counter is restored to s_maxRetryConfigure
+                    // only on success, so a run that exhausts it leaves this instance, which it
+                    // has closed, at 0.
                     while (retry > 0)
                     {
                         retry--;
@@ -535,11 +536,12 @@ namespace Agilent.RedCargo.Connectivity.Agent.Protocols
                 quotient--;
 
                 timer.Restart();
+                Stopwatch frameTimer = Stopwatch.StartNew();
                 while (true)
                 {
                     // Attempts are spaced at least WriteInterval ms apart, and the timer restarts
-                    // before each send. The WriteTimeout check below therefore measures from the
-                    // most recent attempt.
+                    // before each send. The WriteTimeout check below measures from the frame's
+                    // first attempt.
                     if (timer.ElapsedMilliseconds >= WriteInterval)
                     {
                         timer.Restart();
@@ -595,7 +597,7 @@ namespace Agilent.RedCargo.Connectivity.Agent.Protocols
 
                         // This check only runs after an attempt, so a full wait always includes at
                         // least one send.
-                        if (timer.ElapsedMilliseconds >= WriteTimeout)
+                        if (frameTimer.ElapsedMilliseconds >= WriteTimeout)
                     {
                         break;
                     }

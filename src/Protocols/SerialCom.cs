@@ -27,9 +27,9 @@ namespace Agilent.RedCargo.Connectivity.Agent.Protocols
     }
 
     /// <summary>
-    /// Holds a single SerialPort that is created on the first OpenSerial call. PortName, BaudRate,
-    /// Parity and StopBits are copied into it only at that point, so later changes do not reach an
-    /// already created port.
+    /// Holds a single SerialPort that OpenSerial creates when none is held, and CloseSerial
+    /// releases. PortName, BaudRate, Parity and StopBits are copied into it only at that point, so
+    /// later changes reach the port at the next open after a close.
     /// </summary>
     internal class SerialCom : ISerialCom
     {
@@ -259,8 +259,8 @@ namespace Agilent.RedCargo.Connectivity.Agent.Protocols
         }
 
         /// <summary>
-        /// Never throws. Errors from Close are logged, and the port is disposed even if Close
-        /// fails.
+        /// Never throws. Errors from Close are logged, and the port is disposed and released even
+        /// if Close fails.
         /// </summary>
         public void CloseSerial()
         {
@@ -284,6 +284,7 @@ namespace Agilent.RedCargo.Connectivity.Agent.Protocols
                         serialPort.DiscardInBuffer();
                     }
                     serialPort.Dispose();
+                    serialPort = null;
                 }
             }
         }

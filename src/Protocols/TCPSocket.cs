@@ -177,6 +177,7 @@ namespace Agilent.RedCargo.Connectivity.Agent.Protocols
                         TCPInternal internalProcess = tcpInternal.FirstOrDefault(t => receivedMessage.Contains(t.StartCondition));
                         if (internalProcess != null)
                         {
+                            stopExecuteNextRead = false;
                             log.Info("InternalProcess: " + internalProcess?.ToString());
                             log.Info("Executing Internal process: " + internalProcess.ProcessName);
                             Task.Run(() =>
@@ -194,8 +195,8 @@ namespace Agilent.RedCargo.Connectivity.Agent.Protocols
                         FormatMessage(receivedMsgArray, socketId, rD);
 
                         // Stops as soon as nothing is buffered, even if the instrument sends more
-                        // later.
-                        if (!ns.DataAvailable)
+                        // later, or once a started loop reads the stream.
+                        if (!ns.DataAvailable || internalProcess != null)
                         { break; }
                     } while (numberOfBytesRead > 0);
                 }
@@ -241,14 +242,18 @@ namespace Agilent.RedCargo.Connectivity.Agent.Protocols
 
                             string[] receivedMsgArray = receivedMessage.Split(new string[] { "\r" }, StringSplitOptions.RemoveEmptyEntries);
                             FormatMessage(receivedMsgArray, socketId, rD);
+                            // A started loop reads the stream from here on.
+                            if (internalProcess != null)
+                            { break; }
                         } while (ns.DataAvailable && numberOfBytesRead > 0);
                     }
                 }
             }
             catch (Exception ex)
             {
-                // Exceptions are logged and swallowed, so the caller sees a normal return.
+                // Exceptions are logged and passed on to the caller.
                 log.Info("Exception: " + ex.ToString());
+                throw;
             }
         }
 
@@ -306,9 +311,9 @@ namespace Agilent.RedCargo.Connectivity.Agent.Protocols
                     try
                     {
                         int numberOfBytesRead = stream.EndRead(ar);
-                        // If more data is already buffered, or zero bytes were read (remote
-                        // closed), this chain ends without issuing another read.
-                        if (stream.DataAvailable || numberOfBytesRead == 0) return;
+                        // If zero bytes were read (remote closed), this chain ends without issuing
+                        // another read.
+                        if (numberOfBytesRead == 0) return;
                         var response = Encoding.ASCII.GetString(buffer, 0, numberOfBytesRead);
                         log.Info(LogHelper.ReceivedInstrumentMessage(socketId, command, response));
                         ResponseData rD = new ResponseData()
@@ -385,9 +390,10 @@ namespace Agilent.RedCargo.Connectivity.Agent.Protocols
                     if (input.StartsWith("\nPASS|fw|UpgradeStatus"))
                     {
                         // Example: "\nPASS|fw|UpgradeStatus:3of10\r" becomes "3of10", then "3:10",
-                        // then ["3","10"]. These differ, so the loop goes on. "10of10" ends it.
+                        // then ["3","10"]. These differ, so the loop goes on. "10of10" ends it, and
+                        // so does a status without a count, such as "Rebooting".
                         string[] temp = input.Replace("\nPASS|fw|UpgradeStatus:", "").Replace(Convert.ToString((char)013), "").Replace("of", ":").Split(':');
-                        if (temp[0].Equals(temp[1]))
+                        if (temp.Length < 2 || temp[0].Equals(temp[1]))
                         { return true; }
                         else
                         { return false; }

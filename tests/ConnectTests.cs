@@ -14,7 +14,7 @@ namespace Tests
         {
             string clientId;
             using (var older = new Client("9.9.9"))
-            using (var newer = new Client("0.0.1"))
+            using (var newer = new Client("0.9.99"))
             {
                 clientId = older.Connection.ConnectionId;
                 Assert.Equal("100", (string)older.Next("requiredUpdate"));

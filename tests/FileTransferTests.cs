@@ -71,6 +71,9 @@ namespace Tests
                 client.Invoke("CloseSocket", socket);
                 client.Next("closeSocket");
                 Assert.False(File.Exists(path));
+
+                Assert.Null(client.Invoke<string>("DownloadData", socket, web.Url + "method.txt", false, Text, false));
+                Assert.Equal(socket, (int)client.Next("error")["connectionId"]);
             }
         }
 
@@ -120,6 +123,11 @@ namespace Tests
                 upload = JObject.Parse(client.Invoke<string>("UploadFileId", socket, ftp.Url("none.txt"), 9999, false));
                 Assert.Equal(-1, (int)upload["transactionId"]);
                 Assert.Equal(string.Format("ConnectionId {0}: no file with fileId 9999", socket), (string)client.Next("error")["data"]);
+
+                Assert.Null(client.Invoke<string>("UploadData", 9999, ftp.Url("settings.txt"), "gain=3"));
+                Assert.Equal(9999, (int)client.Next("error")["connectionId"]);
+                Assert.Null(client.Invoke<string>("UploadFileId", 9999, ftp.Url("copy.txt"), fileId, false));
+                Assert.Equal(9999, (int)client.Next("error")["connectionId"]);
             }
         }
 

@@ -1,7 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
 using Agilent.RedCargo.Connectivity.Agent.Protocols;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -43,6 +47,21 @@ namespace Tests
                 Assert.Equal("Could not open a socket to 127.0.0.1:1", (string)error["data"]);
             }
 
+            // A busy instrument: its queue of connections not yet accepted is full, so each connect waits.
+            var busy = new TcpListener(IPAddress.Loopback, 0);
+            busy.Start(1);
+            var port = ((IPEndPoint)busy.LocalEndpoint).Port;
+            var queued = Enumerable.Range(0, 3).Select(i => new TcpClient()).ToList();
+            queued.ForEach(q => q.ConnectAsync(IPAddress.Loopback, port));
+            var clients = Enumerable.Range(0, 2).Select(i => new Client()).ToList();
+            var opens = clients.Select(c => c.Hub.Invoke("OpenSocket", "127.0.0.1", port, "page-1")).ToArray();
+            Thread.Sleep(500);
+            Task.Run(() => { while (true) busy.AcceptTcpClient(); });
+            Task.WaitAll(opens);
+            Assert.Equal(2, clients.Select(c => (int)c.Next("connected")["connectionId"]).Distinct().Count());
+            clients.ForEach(c => c.Dispose());
+            queued.ForEach(q => q.Close());
+            busy.Stop();
         }
 
         [Fact]
@@ -117,6 +136,9 @@ namespace Tests
                 client.Invoke("WriteStringData", socket, "x\r");
                 client.Invoke("WriteStringData", socket, "x\r");
                 Assert.Equal("Connection to instrument lost. SocketId: " + socket, (string)client.Next("error")["data"]);
+
+                Assert.Null(client.Invoke<string>("UploadFileId", socket, "ftp://127.0.0.1/a.txt", 1, false));
+                Assert.Equal("Connection to instrument lost", (string)client.Next("error")["data"]);
             }
         }
 

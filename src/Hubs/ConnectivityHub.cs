@@ -39,9 +39,8 @@ namespace Agilent.RedCargo.Connectivity.Agent.Hubs
             
             var VersionInfo = Application.ProductVersion;
             VersionInfo = VersionInfo.Replace(".", "");
-            requiredVersion = requiredVersion.Replace(".", "");
-            var agentVersion = Convert.ToInt32(VersionInfo);
-            var webVersion = Convert.ToInt32(requiredVersion);
+            var agentVersion = new Version(Application.ProductVersion);
+            var webVersion = new Version(requiredVersion);
             if (agentVersion < webVersion)
             {
                 Clients.Client(clientId).requiredUpdate(VersionInfo);
@@ -135,9 +134,8 @@ namespace Agilent.RedCargo.Connectivity.Agent.Hubs
 
             log.Info(LogHelper.SuccessOpenCan(canUsb.CANSettings.ToString()));
             Device device = new Device();
-            device.connectionId = InstrumentManager.connectionIdCounter;
+            device.connectionId = System.Threading.Interlocked.Increment(ref InstrumentManager.connectionIdCounter) - 1;
             device.ClientInfo = client;
-            InstrumentManager.connectionIdCounter++;
             deviceManager.AddDevice(device);
             device.canUsb = canUsb;
             resourceSupervisor.AddCanResource(canInterface, client.ClientId);
@@ -353,9 +351,8 @@ namespace Agilent.RedCargo.Connectivity.Agent.Hubs
             string successMessage = LogHelper.SuccessOpenSerial(serialCom.PortName, serialCom.BaudRate, serialCom.Parity.ToString(), serialCom.StopBits.ToString());
             log.Info(successMessage);
             Device device = new Device();
-            device.connectionId = InstrumentManager.connectionIdCounter;
+            device.connectionId = System.Threading.Interlocked.Increment(ref InstrumentManager.connectionIdCounter) - 1;
             device.ClientInfo = client; 
-            InstrumentManager.connectionIdCounter++;
             deviceManager.AddDevice(device);
             device.serialPort = serialCom;
             response.connectionId = device.connectionId;
@@ -419,6 +416,7 @@ namespace Agilent.RedCargo.Connectivity.Agent.Hubs
             {
                 response.data = ex.ToString();
                 log.Error("Exception", ex);
+                clientManager.SendToClient("serial", response, ClientMethod.Error);
             } 
         }
 
@@ -506,6 +504,7 @@ namespace Agilent.RedCargo.Connectivity.Agent.Hubs
                 var response = new ResponseData() { action = "error", connectionId = socketId, type = "socket", data = LogHelper.ErrorConnectionIdNotFound(socketId,"DownloadData") };
                 log.Error(LogHelper.ErrorConnectionIdNotFound(socketId, "DownloadData"));
                 Clients.Caller.error(response);
+                return null;
             }
             
             var uriDownload = new Uri(targetUrl);
@@ -573,6 +572,7 @@ namespace Agilent.RedCargo.Connectivity.Agent.Hubs
                 var response = new ResponseData() { action = "error", connectionId = socketId, type = "socket", data = LogHelper.ErrorConnectionIdNotFound(socketId, "UploadData") };
                 log.Error(LogHelper.ErrorConnectionIdNotFound(socketId, "UploadData"));
                 Clients.Caller.error(response);
+                return null;
             }
 
             var uploadPath = new Uri(ftpUrl).GetLeftPart(UriPartial.Path);
@@ -639,6 +639,7 @@ namespace Agilent.RedCargo.Connectivity.Agent.Hubs
                 var response = new ResponseData() { action = "error", connectionId = socketId, type = "socket", data = LogHelper.ErrorConnectionIdNotFound(socketId, "UploadFileId") };
                 log.Error(LogHelper.ErrorConnectionIdNotFound(socketId, "UploadFileId"));
                 Clients.Caller.error(response);
+                return null;
             }
 
             //when the connection is lost but the socket is not closed, this will be handled
@@ -647,6 +648,7 @@ namespace Agilent.RedCargo.Connectivity.Agent.Hubs
                 var response = new ResponseData() { action = "error", connectionId = socketId, type = "socket", data = "Connection to instrument lost" };
                 log.Error(response.data);
                 Clients.Caller.error(response);
+                return null;
             }
 
             var uploadPath = new Uri(ftpUrl).GetLeftPart(UriPartial.Path);
@@ -839,7 +841,7 @@ namespace Agilent.RedCargo.Connectivity.Agent.Hubs
         private void OpenDeviceSocket(string ip, int port, string callerId)
         {
             Device device = new Device();
-            device.connectionId = InstrumentManager.connectionIdCounter;
+            device.connectionId = System.Threading.Interlocked.Increment(ref InstrumentManager.connectionIdCounter) - 1;
             device.tcpClient = new TCPSocket();
             string clientId = Context.ConnectionId;
             ClientInfo client = clientManager.FindClient(clientId);
@@ -850,7 +852,6 @@ namespace Agilent.RedCargo.Connectivity.Agent.Hubs
                 if (device.tcpClient.ConnectTCP(ip, port))
                 {
                     deviceManager.AddDevice(device);
-                    InstrumentManager.connectionIdCounter++;
                     log.Info(LogHelper.SuccessOpenSocket(ip, port));
                     Clients.Caller.connected(new ResponseData { action = "open socket", connectionId = device.connectionId,
                         instanceId = callerId, type = "socket", connectionInfo = new { ip = ip, port = port},

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography.X509Certificates;
@@ -43,6 +44,14 @@ namespace Tests
             {
                 Assert.Equal(new uint[] { 10, 20, 50, 100, 125, 250, 500, 800, 1000 }, client.Invoke<uint[]>("GetCanBaudRates"));
             }
+
+            // Another localhost certificate, such as a developer's, does not stand for the agent's own.
+            agent.Stop();
+            File.Delete(Directory.GetFiles(store).Single());
+            Process.Start("openssl", "req -x509 -newkey rsa:2048 -nodes -keyout /dev/null -subj /CN=localhost -days 30 -outform DER -out " + Path.Combine(store, "developer.cer")).WaitForExit();
+            agent.Start();
+            var made = Directory.GetFiles(store).Select(f => new X509Certificate2(f)).Single(c => c.Issuer == "CN=Agilent RedCargo");
+            Assert.StartsWith("0.0.0.0:9443 " + made.Thumbprint + " ", File.ReadAllText(bindings));
         }
     }
 }

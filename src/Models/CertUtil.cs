@@ -123,9 +123,11 @@ namespace Agilent.RedCargo.Connectivity.Agent.Models
 
 			X509Store my = new X509Store(StoreName.My, StoreLocation.CurrentUser);
 			my.Open(OpenFlags.ReadWrite);
-			// Any subject match counts, expired ones included, because findValidOnly is false. In
-			// that case the binding is left as it is.
-			if (my.Certificates.Find(X509FindType.FindBySubjectName, subject, false).Count == 0)
+			// Only the agent's own certificate counts, and only while it is in its validity period.
+			// In that case the binding is left as it is.
+			if (my.Certificates.Find(X509FindType.FindByIssuerDistinguishedName, "CN=Agilent RedCargo", false)
+				.Find(X509FindType.FindByTimeValid, DateTime.Now, false)
+				.Find(X509FindType.FindBySubjectName, subject, false).Count == 0)
 			{
 				// remove old cert
 				RemoveCertForSSL();

@@ -103,9 +103,10 @@ namespace Agilent.RedCargo.Connectivity.Agent.Models
                 redCargoKey.SetValue(string.Empty, description);
 
                 redCargoKey.SetValue("URL Protocol", string.Empty);
-                redCargoKey = redCargoKey.CreateSubKey(@"shell\open\command");
+                RegistryKey commandKey = redCargoKey.CreateSubKey(@"shell\open\command");
 
-                redCargoKey.SetValue(string.Empty, applicationPath + " %1");
+                commandKey.SetValue(string.Empty, applicationPath + " %1");
+                commandKey.Close();
             }
             redCargoKey.Close();
         }
@@ -158,7 +159,7 @@ namespace Agilent.RedCargo.Connectivity.Agent.Models
                 string lockFile = Path.Combine(AppDataFolder(), firefoxLockFile);
                 if (!File.Exists(lockFile))
                 {
-                    File.Create(lockFile);
+                    File.Create(lockFile).Dispose();
                 }
             }
         }

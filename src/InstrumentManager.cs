@@ -12,10 +12,15 @@ namespace Agilent.RedCargo.Connectivity.Agent
     class InstrumentManager
     {
         public static readonly InstrumentManager Instance = new InstrumentManager();
-        public static int connectionIdCounter = 1;
+        private static int connectionIdCounter;
         private static int transferIdCounter;
         private static int fileIdCounter;
         private readonly List<Device> devices = new List<Device>();
+
+        public static int GetConnectionId()
+        {
+            return Interlocked.Increment(ref connectionIdCounter);
+        }
 
         public static int GetTransferId()
         {

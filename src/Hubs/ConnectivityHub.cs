@@ -134,7 +134,7 @@ namespace Agilent.RedCargo.Connectivity.Agent.Hubs
 
             log.Info(LogHelper.SuccessOpenCan(canUsb.CANSettings.ToString()));
             Device device = new Device();
-            device.connectionId = System.Threading.Interlocked.Increment(ref InstrumentManager.connectionIdCounter) - 1;
+            device.connectionId = InstrumentManager.GetConnectionId();
             device.ClientInfo = client;
             deviceManager.AddDevice(device);
             device.canUsb = canUsb;
@@ -351,7 +351,7 @@ namespace Agilent.RedCargo.Connectivity.Agent.Hubs
             string successMessage = LogHelper.SuccessOpenSerial(serialCom.PortName, serialCom.BaudRate, serialCom.Parity.ToString(), serialCom.StopBits.ToString());
             log.Info(successMessage);
             Device device = new Device();
-            device.connectionId = System.Threading.Interlocked.Increment(ref InstrumentManager.connectionIdCounter) - 1;
+            device.connectionId = InstrumentManager.GetConnectionId();
             device.ClientInfo = client; 
             deviceManager.AddDevice(device);
             device.serialPort = serialCom;
@@ -841,7 +841,7 @@ namespace Agilent.RedCargo.Connectivity.Agent.Hubs
         private void OpenDeviceSocket(string ip, int port, string callerId)
         {
             Device device = new Device();
-            device.connectionId = System.Threading.Interlocked.Increment(ref InstrumentManager.connectionIdCounter) - 1;
+            device.connectionId = InstrumentManager.GetConnectionId();
             device.tcpClient = new TCPSocket();
             string clientId = Context.ConnectionId;
             ClientInfo client = clientManager.FindClient(clientId);

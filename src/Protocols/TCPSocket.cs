@@ -68,7 +68,7 @@ namespace Agilent.RedCargo.Connectivity.Agent.Protocols
             clientManager.SendToClient("TCPSocket", data, clientMethod);
         }
 
-        #region [ Coonectivity ]
+        #region [ Connectivity ]
 
         public bool IsConnected
         {
@@ -167,7 +167,7 @@ namespace Agilent.RedCargo.Connectivity.Agent.Protocols
 
                     do
                     {
-                        numberOfBytesRead = ns.Read(read, 0, Convert.ToInt32(_tcpClient.ReceiveBufferSize));
+                        numberOfBytesRead = ns.Read(read, 0, _tcpClient.ReceiveBufferSize);
                         string receivedMessage = Encoding.ASCII.GetString(read, 0, numberOfBytesRead);
                         log.Info(LogHelper.ReceivedInstrumentMessage(socketId, command, receivedMessage));
 
@@ -219,7 +219,7 @@ namespace Agilent.RedCargo.Connectivity.Agent.Protocols
 
                         do
                         {
-                            numberOfBytesRead = ns.Read(read, 0, Convert.ToInt32(_tcpClient.ReceiveBufferSize));
+                            numberOfBytesRead = ns.Read(read, 0, _tcpClient.ReceiveBufferSize);
                             string receivedMessage = Encoding.ASCII.GetString(read, 0, numberOfBytesRead);
                             log.Info(LogHelper.ReceivedInstrumentMessage(socketId, command, receivedMessage));
 
@@ -338,7 +338,7 @@ namespace Agilent.RedCargo.Connectivity.Agent.Protocols
                                 // the pending data first.
                                 if (stream.CanWrite && !stream.DataAvailable)
                                 {
-                                    log.Info("TCPInternal - Executing next internal process"); ;
+                                    log.Info("TCPInternal - Executing next internal process");
                                     InternalWrite(tcpInternal.ExecuteCommand, socketId, tcpInternal);
                                 }
                                 else

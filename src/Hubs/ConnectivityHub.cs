@@ -750,16 +750,16 @@ namespace Agilent.RedCargo.Connectivity.Agent.Hubs
                     {
                         var task = new Task(() =>
                         {
-                            FileTransfer downloadFile = new FileTransfer();
+                            FileTransfer fileTransfer = new FileTransfer();
                             log.Info(string.Format("Process Queue Item: {0} - {1} ", transferInfo.TransferId, transferInfo.TransferingMode.ToString()));
                             transferInfo.TransferingStatus = TransferStatus.InProgress;
                             if (transferInfo.TransferingMode == TransferMode.DOWNLOAD)
                             {
-                                downloadFile.Download(transferInfo);
+                                fileTransfer.Download(transferInfo);
                             }
                             else
                             {
-                                downloadFile.Upload(transferInfo);
+                                fileTransfer.Upload(transferInfo);
                             }
                         });
                         task.Start();

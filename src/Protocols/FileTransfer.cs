@@ -116,7 +116,7 @@ namespace Agilent.RedCargo.Connectivity.Agent.Protocols
             log.Info(string.Format("Starting to download file: {0} using mode {1}", fileTransferInfo.Url, fileTransferInfo.Mode));
             if (this.fileTransferInfo.Mode == TransferMode.Text)
             {
-                this.DownloadUT8String();
+                this.DownloadUTF8String();
                 return;
             }
             if (this.fileTransferInfo.Mode == TransferMode.Binary && this.fileTransferInfo.PassData)
@@ -156,7 +156,7 @@ namespace Agilent.RedCargo.Connectivity.Agent.Protocols
             client.DownloadDataAsync(fileTransferInfo.Url);
         }
 
-        private void DownloadUT8String()
+        private void DownloadUTF8String()
         {
             client.Encoding = Encoding.UTF8;
             client.DownloadProgressChanged += client_DownloadProgressChanged;
@@ -319,8 +319,8 @@ namespace Agilent.RedCargo.Connectivity.Agent.Protocols
         /// </summary>
         private void client_DownloadProgressChanged(object sender, DownloadProgressChangedEventArgs e)
         {
-            double bytesReceived = double.Parse(e.BytesReceived.ToString());
-            double totalBytesToReceive = double.Parse(e.TotalBytesToReceive.ToString());
+            double bytesReceived = e.BytesReceived;
+            double totalBytesToReceive = e.TotalBytesToReceive;
 
             if (!this.hasSendStartMessage)
             {
@@ -488,8 +488,8 @@ namespace Agilent.RedCargo.Connectivity.Agent.Protocols
         /// </summary>
         private void client_UploadProgressChanged(object sender, UploadProgressChangedEventArgs e)
         {
-            double bytesSent = double.Parse(e.BytesSent.ToString());
-            double totalBytesToSend = double.Parse(e.TotalBytesToSend.ToString());
+            double bytesSent = e.BytesSent;
+            double totalBytesToSend = e.TotalBytesToSend;
 
             if (!this.hasSendStartMessage)
             {

@@ -375,12 +375,12 @@ namespace Agilent.RedCargo.Connectivity.Agent.Protocols
                 if(remainingBytes == int.MaxValue)
                 {
                     // get the remaining number of bytes to read from the frame
-                    remainingBytes = mReadData[7];
+                    remainingBytes = mReadData[ZANTHIC_CAN_DATA_PAYLOAD_OFFSET];
                     // The first matching frame starts with a 16-bit little-endian length in
                     // payload bytes 0 and 1. The +2 counts those two length bytes, which are also
                     // kept in the returned payload. For example, 0x0A,0x00 gives 12; an 8-byte
                     // first frame leaves 4, and a 4-byte second frame brings it to 0.
-                    remainingBytes += mReadData[8] << 8;
+                    remainingBytes += mReadData[ZANTHIC_CAN_DATA_PAYLOAD_OFFSET + 1] << 8;
                     remainingBytes += 2;
                 }
 
@@ -794,7 +794,7 @@ namespace Agilent.RedCargo.Connectivity.Agent.Protocols
         {
             uint start = id & ZANTHIC_EXTENDED_ID_MASK;
 
-            uint addfield = (uint)(extended ? ZANTHIC_EXTENDED_ID_BIT : 0);
+            uint addfield = extended ? ZANTHIC_EXTENDED_ID_BIT : 0;
 
             // Keeps the low 31 bits and puts the extended flag in bit 31. For example, 0x1F1 gives
             // 0x1F1 when not extended and 0x800001F1 when extended.

@@ -26,7 +26,7 @@ int16_t ResetInterface(uint8_t interfaceNum, uint8_t deviceNum)
 int16_t SetCANBaud(uint8_t interfaceNum, uint8_t deviceNum, uint32_t baud)
 {
     static const uint32_t rates[] = { 10, 20, 50, 100, 125, 250, 500, 800, 1000 };
-    for (int i = 0; i < 9; i++) if (rates[i] == baud) return 1;
+    for (size_t i = 0; i < sizeof rates / sizeof rates[0]; i++) if (rates[i] == baud) return 1;
     return -3;
 }
 

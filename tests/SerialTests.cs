@@ -16,7 +16,7 @@ namespace Tests
     /// </summary>
     public sealed class SerialLine : IDisposable
     {
-        private readonly Process Socat;
+        private readonly Process socat;
         private readonly string folder;
         private readonly FileStream reader, writer;
 
@@ -24,7 +24,7 @@ namespace Tests
         {
             this.folder = folder;
             foreach (var link in new[] { "COM7", "INSTRUMENT" }) File.Delete(Path.Combine(folder, link));
-            Socat = Process.Start(new ProcessStartInfo("socat", "pty,link=COM7,raw,echo=0 pty,link=INSTRUMENT,raw,echo=0") { WorkingDirectory = folder, UseShellExecute = false });
+            socat = Process.Start(new ProcessStartInfo("socat", "pty,link=COM7,raw,echo=0 pty,link=INSTRUMENT,raw,echo=0") { WorkingDirectory = folder, UseShellExecute = false });
             var instrument = Path.Combine(folder, "INSTRUMENT");
             for (var i = 0; i < 50 && !(File.Exists(instrument) && File.Exists(Path.Combine(folder, "COM7"))); i++) Thread.Sleep(100);
             // Two streams: a FileStream that reads and then writes sends its read buffer back out.
@@ -59,8 +59,8 @@ namespace Tests
         {
             reader.Dispose();
             writer.Dispose();
-            if (!Socat.HasExited) Socat.Kill();
-            Socat.WaitForExit();
+            if (!socat.HasExited) socat.Kill();
+            socat.WaitForExit();
         }
     }
 
